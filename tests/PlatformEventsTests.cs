@@ -60,9 +60,9 @@ namespace AlmeNix.Tests
             platform = null;
         }
 
-        List<Dictionary<string, object>> Kept(string file)
+        List<Dictionary<string, object>> ReceivedEvents()
         {
-            return File.Exists(file) ? File.ReadAllLines(file).Select(l => json.Deserialize<Dictionary<string, object>>(l)).ToList()
+            return File.Exists(Received) ? File.ReadAllLines(Received).Select(l => json.Deserialize<Dictionary<string, object>>(l)).ToList()
                 : new List<Dictionary<string, object>>();
         }
 
@@ -80,7 +80,7 @@ namespace AlmeNix.Tests
             PlatformEvents.Report(cfg, Event("installed"), true);
             PlatformEvents.Report(cfg, Event("installed"), true);
 
-            var got = Kept(Received);
+            var got = ReceivedEvents();
             Assert.Equal(2, got.Count);
             var installation = json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(DataDir, "installation.json")));
             foreach (var e in got)
@@ -100,7 +100,7 @@ namespace AlmeNix.Tests
         {
             StartPlatform(600);
             PlatformEvents.Report(cfg, Event("uninstalled"), false);
-            Assert.Single(Kept(Received));
+            Assert.Single(ReceivedEvents());
             Assert.False(File.Exists(Pending));
         }
 
@@ -109,7 +109,7 @@ namespace AlmeNix.Tests
         {
             StartPlatform(0);
             PlatformEvents.Report(cfg, Event("repaired"), false);
-            Assert.Empty(Kept(Received));
+            Assert.Empty(ReceivedEvents());
             Assert.False(File.Exists(Pending));
         }
 

@@ -12,7 +12,8 @@ namespace AlmeNix.Tests
     {
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
         readonly string home = Path.Combine(Path.GetTempPath(), "setup-test-" + Guid.NewGuid().ToString("N"));
-        readonly string product = AlmeNix.Config.Load().ProductName, exe = AlmeNix.Config.Load().ExeName;
+        static readonly Config Cfg = Config.Load();
+        readonly string product = Cfg.ProductName, exe = Cfg.ExeName;
 
         public SetupTests() { Directory.CreateDirectory(Path.Combine(home, "tmp")); }
         public void Dispose() { try { Directory.Delete(home, true); } catch { } }
