@@ -42,6 +42,8 @@ namespace AlmeNix
             // Per-monitor DPI awareness has to be set before anything creates a window
             var dpi = false;
             try { dpi = NativeMethods.SetProcessDpiAwarenessContext(new IntPtr(-4)); } catch { }
+            // Read at once, before the calls below can replace the last error.
+            int dpiError = Marshal.GetLastWin32Error();
             // Falls back to system-wide awareness when the first call returns false or throws.
             if (!dpi) { try { dpi = NativeMethods.SetProcessDPIAware(); } catch { } }
 
@@ -49,7 +51,7 @@ namespace AlmeNix
             Directory.CreateDirectory(Work);
             OpenLog();
             Log("---- " + Assembly.GetExecutingAssembly().Location + " " + string.Join(" ", args));
-            Log("dpi aware " + dpi + " (error " + Marshal.GetLastWin32Error() + ")");
+            Log("dpi aware " + dpi + " (error " + dpiError + ")");
 
             // Registered before Run is called, so the WebView2 assemblies Run needs can be found
             // in Work once they are extracted.

@@ -387,7 +387,24 @@ namespace AlmeNix
                 // payload exits.
                 var psi = new ProcessStartInfo(payload, "/S " + (perMachine ? "/allusers" : "/currentuser"));
                 psi.UseShellExecute = false;
-                Process proc = Process.Start(psi);
+                Process proc;
+                try { proc = Process.Start(psi); }
+                catch (Exception ex)
+                {
+                    // A payload that cannot start (missing, or refused elevation) fails the install
+                    // with -1 as its exit code, as the uninstall does.
+                    Program.Log("payload start failed: " + ex.Message);
+                    BeginInvoke(new Action(() =>
+                    {
+                        installing = false;
+                        var m = Msg("error");
+                        m["reason"] = "files";
+                        m["code"] = -1;
+                        Send(m);
+                        ReportFailure("install_failed", "install_error", -1, "The installer could not start: " + ex.Message);
+                    }));
+                    return;
+                }
                 Program.Log("payload started " + psi.Arguments);
                 Track(proc, started);
             });
