@@ -4,10 +4,6 @@
  */
 using System;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
-using System.Web.Script.Serialization;
 
 namespace AlmeNix {
   internal static class NativeMethods {
