@@ -76,8 +76,8 @@ namespace AlmeNix {
     // Order: the company's locale, then the saved choice, then the machine's language,
     // restricted to Arabic and English.
     public static string Language(Config cfg) {
-      string ar = CompanyValue(cfg, "locale");
-      if (ar == "ar" || ar == "en") return ar;
+      string locale = CompanyValue(cfg, "locale");
+      if (locale == "ar" || locale == "en") return locale;
       using (RegistryKey k = Registry.CurrentUser.OpenSubKey("Software\\" + cfg.ProductName)) {
         // OpenSubKey returns null when the key was never created, so no saved choice is read then.
         string v = k == null ? null : k.GetValue("Language") as string;

@@ -531,7 +531,7 @@ namespace AlmeNix
                 psi.UseShellExecute = false;
                 try
                 {
-                    string uninstalled = Path.Combine(installDir, cfg.ExeName);
+                    string appExe = Path.Combine(installDir, cfg.ExeName);
                     // Two attempts: if the app's exe is still there after the first, running copies are
                     // killed and the uninstaller runs again.
                     ok = false;
@@ -551,10 +551,10 @@ namespace AlmeNix
                         // disappearance is polled for up to 60 seconds on the first attempt and 90
                         // on the second.
                         var until = DateTime.Now.AddSeconds(attempt == 1 ? 60 : 90);
-                        while (File.Exists(uninstalled) && DateTime.Now < until)
+                        while (File.Exists(appExe) && DateTime.Now < until)
                             Thread.Sleep(300);
-                        ok = !File.Exists(uninstalled);
-                        if (!ok) Program.Log("still there: " + uninstalled + "; app processes: " + Running().Length);
+                        ok = !File.Exists(appExe);
+                        if (!ok) Program.Log("still there: " + appExe + "; app processes: " + Running().Length);
                     }
                 }
                 catch (Exception ex)
