@@ -52,7 +52,7 @@ namespace AlmeNix
         public int ExitCode = 1;
 
         // A drop shadow for the borderless window, and a minimize box so the taskbar can minimize it.
-        protected override System.Windows.Forms.CreateParams CreateParams
+        protected override CreateParams CreateParams
         {
             get
             {
@@ -287,8 +287,7 @@ namespace AlmeNix
         {
             using (var k = root.OpenSubKey(key))
             {
-                object v = k == null ? null : k.GetValue("InstallLocation");
-                string s = v as string;
+                string s = k == null ? null : k.GetValue("InstallLocation") as string;
                 return string.IsNullOrEmpty(s) ? null : s;
             }
         }
@@ -369,7 +368,7 @@ namespace AlmeNix
                 // doing anything.
                 foreach (var p in Running())
                     try { p.Kill(); p.WaitForExit(5000); } catch { }
-                BeginInvoke(new Action(cfg.Mode == "uninstall" ? new Action(StartUninstall) : new Action(Start)));
+                BeginInvoke(cfg.Mode == "uninstall" ? new Action(StartUninstall) : new Action(Start));
             });
         }
 
@@ -534,7 +533,6 @@ namespace AlmeNix
                     string appExe = Path.Combine(installDir, cfg.ExeName);
                     // Two attempts: if the app's exe is still there after the first, running copies are
                     // killed and the uninstaller runs again.
-                    ok = false;
                     for (int attempt = 1; attempt <= 2 && !ok; attempt++)
                     {
                         if (attempt == 2)
